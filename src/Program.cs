@@ -212,7 +212,7 @@ static class Setup
     private static void Shortcut(string lnk, string target, string args, string workDir, string desc)
     {
         // WScript.Shell is reached by late binding, so no COM interop reference is needed.
-        Type t = Type.GetTypeFromProgID("WScript.Shell");
+        Type t = Type.GetType("WScript.Shell") ?? Type.GetTypeFromProgID("WScript.Shell");
         object sh = Activator.CreateInstance(t);
         object sc = t.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, sh, new object[] { lnk });
         Type s = sc.GetType();
@@ -316,7 +316,7 @@ class SetupForm : Form
                 {
                     status.Text = "TaldeLor est installé.";
                     // The app starts before the message box and runs from the install folder.
-                    if (l) Process.Start(Path.Combine(dir, "TaldeLor.exe"));
+                    if (l) Process.Start(new ProcessStartInfo(Path.Combine(dir, "TaldeLor.exe")) { WorkingDirectory = dir });
                     MessageBox.Show(this, "TaldeLor est installé.\n\nAu premier lancement, créez le compte administrateur du club.\n"
                                     + "Raccourcis : menu Démarrer › TaldeLor" + (d ? " et Bureau" : "") + ".",
                                     "TaldeLor", MessageBoxButtons.OK, MessageBoxIcon.Information);

@@ -1,0 +1,3 @@
+<?php
+// Stand-in for the club application's local settings.
+return [];
