@@ -208,16 +208,23 @@ public class SetupTests : IDisposable
         Assert.Contains("Dossier courant : " + dir, stdout);
     }
 
-    [Fact]
-    public void InteractiveUninstallKeepsDataByDefault()
+    // Installs, then answers Yes to "Désinstaller TaldeLor ?", the data question with these keys,
+    // and OK to the last message.
+    int UninstallAnswering(string dataKeys)
     {
         Install();
         Process p = Start(Uninstaller, "");
         Press("^TaldeLor$", "Return");
-        Press("^TaldeLor .", "Return");
+        Press("^TaldeLor .", dataKeys);
         Press("^TaldeLor$", "Return");
         string stdout, stderr;
-        Assert.Equal(0, Exit(p, out stdout, out stderr));
+        return Exit(p, out stdout, out stderr);
+    }
+
+    [Fact]
+    public void InteractiveUninstallKeepsDataByDefault()
+    {
+        Assert.Equal(0, UninstallAnswering("Return"));
 
         Assert.False(File.Exists(Path.Combine(dir, "TaldeLor.exe")));
         Assert.True(File.Exists(Path.Combine(dir, "api/config.php")));
@@ -227,15 +234,9 @@ public class SetupTests : IDisposable
     [Fact]
     public void InteractiveUninstallErasesEverythingOnYes()
     {
-        Install();
         string appData = Path.Combine(home, ".local/share/TaldeLor");
         Directory.CreateDirectory(appData);
-        Process p = Start(Uninstaller, "");
-        Press("^TaldeLor$", "Return");
-        Press("^TaldeLor .", "shift+Tab Return");
-        Press("^TaldeLor$", "Return");
-        string stdout, stderr;
-        Assert.Equal(0, Exit(p, out stdout, out stderr));
+        Assert.Equal(0, UninstallAnswering("shift+Tab Return"));
 
         Assert.False(Directory.Exists(appData));
         Gone(dir);
