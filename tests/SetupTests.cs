@@ -111,6 +111,13 @@ public class SetupTests : IDisposable
         Assert.False(File.Exists(path) || Directory.Exists(path), path);
     }
 
+    void ProgramGoneDataKept()
+    {
+        Assert.False(File.Exists(Path.Combine(dir, "TaldeLor.exe")));
+        Assert.True(File.Exists(Path.Combine(dir, "api/config.php")));
+        Assert.True(File.Exists(Path.Combine(dir, "api/data/club.json")));
+    }
+
     [Fact]
     public void SilentInstallExtractsRegistersAndMakesShortcuts()
     {
@@ -151,7 +158,6 @@ public class SetupTests : IDisposable
         Directory.CreateDirectory(folder);
         string exe = Path.Combine(folder, "TaldeLor.exe");
         File.Copy("/bin/sleep", exe);
-        Process.Start("chmod", "+x \"" + exe + "\"").WaitForExit();
         Process p = Process.Start(new ProcessStartInfo(exe, "60") { UseShellExecute = false });
         started.Add(p);
         return p;
@@ -184,12 +190,10 @@ public class SetupTests : IDisposable
         string stderr;
         Assert.Equal(0, Run(Uninstaller, "/S", out stderr));
 
-        Assert.False(File.Exists(Path.Combine(dir, "TaldeLor.exe")));
+        ProgramGoneDataKept();
         Assert.False(Directory.Exists(Path.Combine(start, "TaldeLor")));
         Assert.False(File.Exists(Desktop));
         Assert.Null(Reg("DisplayName"));
-        Assert.True(File.Exists(Path.Combine(dir, "api/config.php")));
-        Assert.True(File.Exists(Path.Combine(dir, "api/data/club.json")));
         Gone(Uninstaller);
         Assert.True(Directory.Exists(dir));
     }
@@ -226,9 +230,7 @@ public class SetupTests : IDisposable
     {
         Assert.Equal(0, UninstallAnswering("Return"));
 
-        Assert.False(File.Exists(Path.Combine(dir, "TaldeLor.exe")));
-        Assert.True(File.Exists(Path.Combine(dir, "api/config.php")));
-        Assert.True(File.Exists(Path.Combine(dir, "api/data/club.json")));
+        ProgramGoneDataKept();
     }
 
     [Fact]
