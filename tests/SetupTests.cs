@@ -199,6 +199,23 @@ public class SetupTests : IDisposable
     }
 
     [Fact]
+    public void SetupWithUninstallFlagRemovesTheInstallNotItsDownloadFolder()
+    {
+        string downloads = Path.Combine(root, "Téléchargements");
+        Directory.CreateDirectory(downloads);
+        string setup = Path.Combine(downloads, "Setup.exe");
+        File.Copy(Path.Combine(Bin, "Setup.exe"), setup);
+        string stderr;
+        Assert.Equal(1, Run(setup, "/uninstall /S", out stderr));
+        Install();
+        Assert.Equal(0, Run(setup, "/uninstall /S", out stderr));
+
+        Assert.True(File.Exists(setup));
+        ProgramGoneDataKept();
+        Assert.Null(Reg("DisplayName"));
+    }
+
+    [Fact]
     public void WizardInstallsIntoDefaultFolderAndStartsTaldeLorThere()
     {
         Process p = Start(Path.Combine(Bin, "Setup.exe"), "");
