@@ -33,16 +33,19 @@ static class Setup
         foreach (string a in args) if (a.StartsWith("/D=")) dir = a.Substring(3);
 
         string self = Assembly.GetExecutingAssembly().Location;
-        // As uninstall.exe, the folder holding this executable is removed. With /uninstall, the
-        // install folder registered by Install is, never the folder Setup.exe was started from, and
+        // As uninstall.exe, the folder holding this executable is removed. With /uninstall, it is the
+        // install folder registered by Install, never the folder Setup.exe was started from, and
         // nothing is touched (exit 1) when none is registered. /D= is ignored.
         bool asUninstallExe = Path.GetFileName(self).ToLowerInvariant() == "uninstall.exe";
         bool isUninstaller = asUninstallExe || Array.IndexOf(args, "/uninstall") >= 0;
-        string installed = asUninstallExe ? Path.GetDirectoryName(self)
-                           : Registry.GetValue(@"HKEY_CURRENT_USER\" + UninstKey, "InstallLocation", null) as string;
         Application.EnableVisualStyles();
 
-        if (isUninstaller) return installed == null ? 1 : Uninstall(installed, silent);
+        if (isUninstaller)
+        {
+            string installed = asUninstallExe ? Path.GetDirectoryName(self)
+                               : Registry.GetValue(@"HKEY_CURRENT_USER\" + UninstKey, "InstallLocation", null) as string;
+            return installed == null ? 1 : Uninstall(installed, silent);
+        }
         if (silent)
         {
             // A silent install always creates the desktop shortcut and reports failure only
