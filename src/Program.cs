@@ -142,7 +142,7 @@ static class Setup
     static int Uninstall(string dir, bool silent)
     {
         // A silent uninstall never erases club data.
-        bool data = false;
+        bool eraseData = false;
         if (!silent)
         {
             DialogResult a = MessageBox.Show("Désinstaller TaldeLor ?", "TaldeLor",
@@ -155,7 +155,7 @@ static class Setup
                 "Oui : tout effacer définitivement.\nNon : garder les données pour une réinstallation (recommandé).",
                 "TaldeLor — données", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2);
             if (d == DialogResult.Cancel) return 1;
-            data = d == DialogResult.Yes;
+            eraseData = d == DialogResult.Yes;
         }
 
         // Processes are stopped before deleting so their files are not locked. The running
@@ -170,7 +170,7 @@ static class Setup
             string name = Path.GetFileName(d);
             // When data is kept, api itself stays. Only its files other than config.php and its
             // subfolders other than data are deleted.
-            if (name.Equals("api", StringComparison.OrdinalIgnoreCase) && !data)
+            if (name.Equals("api", StringComparison.OrdinalIgnoreCase) && !eraseData)
             {
                 // Garder api/data et api/config.php
                 foreach (string f in Directory.GetFiles(d))
@@ -186,7 +186,7 @@ static class Setup
         TryDelete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "TaldeLor.lnk"));
         // The LocalApplicationData\TaldeLor folder is removed only on a full erase. It is not the
         // default install folder, which sits under Programs.
-        if (data) TryDeleteDir(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TaldeLor"));
+        if (eraseData) TryDeleteDir(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TaldeLor"));
         // With false, a missing key raises nothing. The catch covers any other failure.
         try { Registry.CurrentUser.DeleteSubKeyTree(UninstKey, false); } catch { }
 
@@ -197,7 +197,7 @@ static class Setup
         // it. rd without /s removes the install folder only when it is empty, so kept data keeps
         // the folder.
         Process.Start(new ProcessStartInfo("cmd.exe", cmd) { CreateNoWindow = true, UseShellExecute = false, WindowStyle = ProcessWindowStyle.Hidden });
-        if (!silent) MessageBox.Show(data ? "TaldeLor a été désinstallé." : "TaldeLor a été désinstallé.\nLes données du club sont conservées dans :\n"
+        if (!silent) MessageBox.Show(eraseData ? "TaldeLor a été désinstallé." : "TaldeLor a été désinstallé.\nLes données du club sont conservées dans :\n"
                               + Path.Combine(dir, "api", "data"), "TaldeLor", MessageBoxButtons.OK, MessageBoxIcon.Information);
         return 0;
     }
